@@ -26,6 +26,11 @@ for (int i = 1; i <= 100; i++)
     game.CurrentGameDateTime =
         game.CurrentGameDateTime.AddMilliseconds(frame.ElapsedMilliseconds * menu.TimeCompression);
     frame.Restart();
+    if (i == 50)
+    {
+        Console.WriteLine($"{game.CurrentGameDateTime:HH:mm:ss}  player sets time compression 64");
+        menu.TimeCompression = 64;
+    }
     timer.Update();
 }
 timer.Stop();

@@ -59,6 +59,11 @@ namespace ObleZa.SilentHunter5
         {
             timerrunning = true;
             timer.Start();
+            if (this.Menu != null)
+            {
+                this.Menu.TimeCompressionChanged +=
+                    new INativeClassWrapper.ParametrizedEventDelegate(this.UpdateTCLevel);
+            }
             Trace.WriteLine("Timer started");
         }
 
@@ -71,8 +76,8 @@ namespace ObleZa.SilentHunter5
             timer.Stop();
             if (this.Menu != null)
             {
-                // The handler is only unsubscribed here; a handler created from the same method
-                // and target compares equal, so removal succeeds even with a new delegate
+                // The handler that Start subscribed is removed; a handler created from the same
+                // method and target compares equal, so removal succeeds even with a new delegate
                 // instance.
                 this.Menu.TimeCompressionChanged -=
                     new INativeClassWrapper.ParametrizedEventDelegate(this.UpdateTCLevel);
@@ -258,19 +263,15 @@ namespace ObleZa.SilentHunter5
 
         public void Update()
         {
-            if (this.Menu != null)
-            {
-               tclevel = this.Menu.TimeCompression;
-            }
             if (this.timerrunning)
             {
                 // The stopwatch is read and restarted on every call, so each call hands only the
                 // time since the previous call to the items; skipping the reset would count the
                 // same milliseconds again on every update.
                 this.timer.Stop();
-                // Real milliseconds are scaled by the current time compression level, so at level
-                // 8 a 500 ms gap gives 500 * 8 / 1000 = 4 game seconds. The whole gap uses the
-                // level read at the start of this call.
+                // Real milliseconds are scaled by the time compression level in force during the
+                // gap, read at the end of the previous call, so at level 8 a 500 ms gap gives
+                // 500 * 8 / 1000 = 4 game seconds.
                 this.elapsedtime =
                     Convert.ToSingle(this.timer.ElapsedMilliseconds * tclevel / 1000.0);
                 this.timer.Reset();
@@ -311,6 +312,10 @@ namespace ObleZa.SilentHunter5
                         this.eventtoraise.Invoke(j.ID, j.SubID, j.elapsedtime);
                     }
                 }
+            }
+            if (this.Menu != null)
+            {
+               tclevel = this.Menu.TimeCompression;
             }
         }
 

@@ -227,5 +227,24 @@ namespace ObleZa.SilentHunter5.Tests
             other.Destroy();
             Assert.False(other.IsTimerAdded(3, 0));
         }
+
+        [Fact]
+        public void TimeCompressionChangeCreditsEarlierTimeAtOldLevel()
+        {
+            menu.TimeCompression = 1;
+            var timer = NewTimer();
+            timer.AddItem(1, 0, 400f, false, true);
+            timer.Start();
+            Thread.Sleep(500);
+            menu.TimeCompression = 1000;
+            Assert.Empty(fired);
+            Assert.Equal(1000, timer.GetTCLevel());
+            Thread.Sleep(500);
+            timer.Update();
+            Assert.Equal(new double[] { 1 }, FiredIDs());
+            timer.Stop();
+            menu.TimeCompression = 5;
+            Assert.Equal(1000, timer.GetTCLevel());
+        }
     }
 }

@@ -90,52 +90,52 @@ namespace ObleZa.SilentHunter5
         {
             // An ID and SubID pair is unique; adding a pair that already exists is silently
             // ignored and keeps the old settings. Use RemoveThenAddItem to replace one.
-            foreach (var temp in this.items)
+            foreach (var timerobj in this.items)
             {
-                if (temp.ID == ID & (temp.SubID == SubID))
+                if (timerobj.ID == ID & (timerobj.SubID == SubID))
                 {
                     return;
                 }
             }
-            var newTransientTimerObject = new TimerObject(ID, SubID, duration, loop, running);
+            var newtimerobj = new TimerObject(ID, SubID, duration, loop, running);
             // Pending time is flushed into existing items before adding, so the new item does not
             // receive time that passed before it existed.
             this.Update();
-            items.Add(newTransientTimerObject);
+            items.Add(newtimerobj);
             
         } 
         public void AddItem(
             double ID, double SubID, System.DateTime endtime, bool loop, bool running)
         {
-            foreach (var temp in this.items)
+            foreach (var timerobj in this.items)
             {
-                if (temp.ID == ID & (temp.SubID == SubID))
+                if (timerobj.ID == ID & (timerobj.SubID == SubID))
                 {
                     return;
                 }
             }
-            var newTransientTimerObject = new TimerObject(ID, SubID, ref Game, endtime,
+            var newtimerobj = new TimerObject(ID, SubID, ref Game, endtime,
                  loop, running);
 
             this.Update();
-            items.Add(newTransientTimerObject);
+            items.Add(newtimerobj);
         }
         public void AddItem(
             double ID, double SubID, System.DateTime endtime, 
             System.DateTime period, bool loop, bool running)
         {
-            foreach (var temp in this.items)
+            foreach (var timerobj in this.items)
             {
-                if (temp.ID == ID & (temp.SubID == SubID))
+                if (timerobj.ID == ID & (timerobj.SubID == SubID))
                 {
                     return;
                 }
             }
-            var newTransientTimerObject = new TimerObject(ID, SubID, ref Game, 
+            var newtimerobj = new TimerObject(ID, SubID, ref Game, 
                 endtime,
                  period, loop, running);
             this.Update();
-            items.Add(newTransientTimerObject);
+            items.Add(newtimerobj);
         }
 
         public void RemoveItem(double ID, double SubID)

@@ -279,8 +279,8 @@ namespace ObleZa.SilentHunter5
                 {
                     // Finished one-shot items are gathered first and removed only after the loop,
                     // because removing from the list while enumerating it would throw.
-                    List<TimerObject> temp = new List<TimerObject>();
-                    List<TimerObject> temp2 = new List<TimerObject>();
+                    List<TimerObject> toremove = new List<TimerObject>();
+                    List<TimerObject> toreport = new List<TimerObject>();
                     foreach (var timerobj in this.items)
                     {
                         timerobj.Update(elapsedtime);
@@ -288,28 +288,28 @@ namespace ObleZa.SilentHunter5
                         {
                             // Every finished item is reported, looping or not; looping ones are
                             // rearmed before the callback runs and stay in the list.
-                            temp2.Add(timerobj);
+                            toreport.Add(timerobj);
                             if (timerobj.loop)
                             {
                                 timerobj.InitLoop();                                
                             }
                             else
                             {
-                                temp.Add(timerobj);
+                                toremove.Add(timerobj);
                             }
                         }
                     };
-                    foreach (var i in temp)
+                    foreach (var timerobj in toremove)
                     {
-                        this.RemoveItem(i.ID, i.SubID);
+                        this.RemoveItem(timerobj.ID, timerobj.SubID);
                     }
-                    foreach (TimerObject j in temp2)
+                    foreach (TimerObject timerobj in toreport)
                     {
                         // Callbacks run after the list has been changed, so a callback may add or
                         // remove items safely. The callback must be set by the constructor or
                         // Initialize, or this call throws once any item finishes. The reported
                         // elapsed time of a looping duration item is already reset to zero here.
-                        this.eventtoraise.Invoke(j.ID, j.SubID, j.elapsedtime);
+                        this.eventtoraise.Invoke(timerobj.ID, timerobj.SubID, timerobj.elapsedtime);
                     }
                 }
             }

@@ -140,20 +140,20 @@ namespace ObleZa.SilentHunter5
 
         public void RemoveItem(double ID, double SubID)
         {
-            TimerObject temp =null;
+            TimerObject found =null;
             foreach (var timerobj in this.items)
             {
                 if (timerobj.ID == ID & (timerobj.SubID == SubID))  
                 {
-                    temp = timerobj;
+                    found = timerobj;
                     break;
                 }
             };
-            if (temp != null)
+            if (found != null)
             {
                 try
                 {
-                    items.Remove(temp);
+                    items.Remove(found);
                 }
                 catch
                 { }

@@ -371,7 +371,7 @@ namespace ObleZa.SilentHunter5
             time
         }
         private GameWrapper Game;
-        private bool isadatetime;
+        private bool repeatsdaily;
 
         public TimerObject(
             double IDpassed, double SubIDpassed, float durationpassed, bool looppassed, bool runningpassed)
@@ -395,7 +395,7 @@ namespace ObleZa.SilentHunter5
             this.Game = gamepassed;
             // True means the end time repeats daily; false means the period constructor's hour,
             // minute and second are added on each repeat.
-            this.isadatetime = true;
+            this.repeatsdaily = true;
             type = enumtype.time;
         }
         public TimerObject(double IDpassed, double SubIDpassed, 
@@ -409,7 +409,7 @@ namespace ObleZa.SilentHunter5
             this.loop = looppassed;
             this.running = runningpassed;
             this.Game = gamepassed;
-            this.isadatetime = false;
+            this.repeatsdaily = false;
             this.period = periodpassed;
             type = enumtype.time;
         }
@@ -450,7 +450,7 @@ namespace ObleZa.SilentHunter5
             }
             else if (type == enumtype.time)
             {
-                if (isadatetime)
+                if (repeatsdaily)
                 {
                     // A single end time repeats once per game day.
                     this.endtime = this.endtime.AddDays(1);
